@@ -164,7 +164,7 @@ namespace FengchaoSetup
         {
             var uri = new Uri(manifestUrl);
             var loopback = uri.Scheme == "http" && uri.IsLoopback;
-            if (!loopback && !(uri.Scheme == "https" && uri.Host == "update.vendor.example")) throw new InvalidDataException("安装地址无效");
+            if (!loopback && !(uri.Scheme == "https" && uri.Host == Product.DownloadHost)) throw new InvalidDataException("安装地址无效");
 
             string body;
             using (var client = new WebClient())
@@ -183,7 +183,7 @@ namespace FengchaoSetup
             Uri packageUri;
             if (packageUrl == null || !Uri.TryCreate(packageUrl, UriKind.Absolute, out packageUri)) throw new InvalidDataException("安装包地址无效");
             var packageLoopback = packageUri.Scheme == "http" && packageUri.IsLoopback && loopback;
-            if (!packageLoopback && !(packageUri.Scheme == "https" && packageUri.Host == "update.vendor.example")) throw new InvalidDataException("安装包地址不是官方更新站点");
+            if (!packageLoopback && !(packageUri.Scheme == "https" && packageUri.Host == Product.DownloadHost)) throw new InvalidDataException("安装包地址不是官方更新站点");
             if (!doc.ContainsKey("bytes") || Convert.ToInt64(doc["bytes"]) <= 0) throw new InvalidDataException("安装包大小无效");
             return doc;
         }
@@ -315,8 +315,8 @@ namespace FengchaoSetup
                     if (!name.StartsWith(prefix, StringComparison.Ordinal)) throw new InvalidDataException("安装包结构不正确");
                     var relative = name.Substring(prefix.Length);
                     if (relative.Length == 0) continue;
-                    var target = Path.GetFullPath(Path.Combine(root, relative.Replace('/', '\\')));
-                    if (!target.StartsWith(root + "\\", StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("安装包包含越界路径");
+                    var target = Path.GetFullPath(Path.Combine(root, relative.Replace('/', Path.DirectorySeparatorChar)));
+                    if (!target.StartsWith(root + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("安装包包含越界路径");
                     if (name.EndsWith("/")) { Directory.CreateDirectory(target); continue; }
 
                     Directory.CreateDirectory(Path.GetDirectoryName(target));

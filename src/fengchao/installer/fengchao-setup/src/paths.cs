@@ -60,7 +60,7 @@ namespace FengchaoSetup
                 return "请选择本机硬盘上的目录";
 
             string windows = Environment.GetFolderPath(Environment.SpecialFolder.Windows);
-            if (dir.StartsWith(windows, StringComparison.OrdinalIgnoreCase)) return "不能安装到系统目录";
+            if (windows.Length > 0 && dir.StartsWith(windows, StringComparison.OrdinalIgnoreCase)) return "不能安装到系统目录";
 
             freeBytes = drive.AvailableFreeSpace;
             if (freeBytes < 700L * 1024 * 1024) return "磁盘空间不足，至少需要 700 MB";
