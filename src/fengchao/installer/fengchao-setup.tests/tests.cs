@@ -186,6 +186,15 @@ namespace FengchaoSetup
                 Application.DoEvents();
                 Assert.Equal(2, form.Controls.OfType<Label>().Count(l => l.Text == "该目录里已有其他文件，请换一个目录"));
                 Assert.Single(Directory.GetFileSystemEntries(Paths.Normalize(foreign)));
+
+                // Browse with an empty folder opens the dialog (closed here) instead of failing.
+                form.Controls.OfType<TextBox>().Single().Text = "";
+                var close = new Timer { Interval = 300 };
+                close.Tick += delegate { foreach (var dialog in Application.OpenForms.OfType<Form>().Where(f => f != form).ToList()) dialog.Close(); };
+                close.Start();
+                form.Controls.OfType<Button>().Single(b => b.Text == "浏览…").PerformClick();
+                close.Stop();
+                Assert.Contains(form.Controls.OfType<Label>(), l => l.Text == "请选择安装目录");
             }
             using (var form = new SetupForm(true, true))
             {

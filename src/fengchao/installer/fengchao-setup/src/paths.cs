@@ -17,7 +17,8 @@ namespace FengchaoSetup
             if (dir.Length == 0) return "";
             try
             {
-                dir = Path.GetFullPath(dir).TrimEnd('\\');
+                dir = Path.GetFullPath(dir);
+                if (dir != Path.GetPathRoot(dir)) dir = dir.TrimEnd('\\');
             }
             catch
             {
@@ -113,7 +114,8 @@ namespace FengchaoSetup
             {
                 dialog.Description = "选择安装位置（会在所选目录下建立“" + Product.Name + "”文件夹）";
                 dialog.ShowNewFolderButton = true;
-                string parent = Path.GetDirectoryName(Normalize(current));
+                string dir = Normalize(current);
+                string parent = dir.Length > 0 && dir.IndexOfAny(Path.GetInvalidPathChars()) < 0 ? Path.GetDirectoryName(dir) : null;
                 if (parent != null && Directory.Exists(parent)) dialog.SelectedPath = parent;
                 return dialog.ShowDialog(owner) == DialogResult.OK ? Normalize(dialog.SelectedPath) : "";
             }
