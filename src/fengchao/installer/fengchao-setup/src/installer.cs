@@ -7,7 +7,6 @@ using System.Security.Cryptography;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Runtime.InteropServices;
-using System.Runtime.CompilerServices;
 
 namespace FengchaoSetup
 {
@@ -75,9 +74,9 @@ namespace FengchaoSetup
         public string Start(string dir, bool desktop, bool startMenu, bool register)
         {
             if (Busy) return "正在安装，请稍候";
-            long required;
-            bool root;
-            var problem = Paths.Check(dir, out required, out root);
+            long free;
+            bool upgrade;
+            var problem = Paths.Check(dir, out free, out upgrade);
             if (problem.Length > 0) return problem;
             if (Paths.AppRunningFrom(dir)) return "闪信 · 蜂巢 正在运行，请先退出软件再安装";
 
@@ -116,21 +115,21 @@ namespace FengchaoSetup
                 // Extract beside the destination so the final move is a rename on the same volume.
                 Set("extracting", "正在安装文件…");
                 staging = dir + ".installing-" + Guid.NewGuid().ToString("N").Substring(0, 8);
-                Extract(package, "闪信 · 蜂巢-v" + available + "/", staging);
+                Extract(package, Product.Name + "-v" + available + "/", staging);
                 if (!Paths.IsOurInstall(staging)) throw new InvalidDataException("安装包缺少主程序");
 
                 Set("finishing", "正在完成安装…");
                 Replace(staging, dir);
 
-                var exe = Path.Combine(dir, "闪信 · 蜂巢.exe");
-                File.Copy(Product.SelfPath, Path.Combine(dir, "uninstall.exe"), true);
+                var exe = Path.Combine(dir, Product.ExeName);
+                File.Copy(Product.SelfPath, Path.Combine(dir, Product.UninstallExe), true);
 
                 if (desktop) Shortcut(Product.DesktopLink(), exe, dir, "闪信 · 蜂巢 自动运行管理系统");
                 if (startMenu)
                 {
                     Directory.CreateDirectory(Product.StartMenuDir());
-                    Shortcut(Path.Combine(Product.StartMenuDir(), "闪信 · 蜂巢.lnk"), exe, dir, "闪信 · 蜂巢 自动运行管理系统");
-                    Shortcut(Path.Combine(Product.StartMenuDir(), "卸载闪信 · 蜂巢.lnk"), Path.Combine(dir, "uninstall.exe"), dir, "卸载闪信 · 蜂巢", "/uninstall");
+                    Shortcut(Path.Combine(Product.StartMenuDir(), Product.Name + ".lnk"), exe, dir, "闪信 · 蜂巢 自动运行管理系统");
+                    Shortcut(Path.Combine(Product.StartMenuDir(), "卸载" + Product.Name + ".lnk"), Path.Combine(dir, Product.UninstallExe), dir, "卸载闪信 · 蜂巢", "/uninstall");
                 }
                 if (register) Register(dir, available, bytes);
 
@@ -363,27 +362,27 @@ namespace FengchaoSetup
                 item.Arguments = arguments;
                 item.WorkingDirectory = workingDirectory;
                 item.Description = description;
-                item.IconLocation = Path.Combine(workingDirectory, "闪信 · 蜂巢.exe") + ",0";
+                item.IconLocation = Path.Combine(workingDirectory, Product.ExeName) + ",0";
                 item.Save();
-                System.Runtime.InteropServices.Marshal.FinalReleaseComObject(item);
+                Marshal.FinalReleaseComObject(item);
             }
             finally
             {
-                System.Runtime.InteropServices.Marshal.FinalReleaseComObject(shell);
+                Marshal.FinalReleaseComObject(shell);
             }
         }
 
         // Recorded for the current account, so writing it needs no elevation.
         private static void Register(string dir, string version, long bytes)
         {
-            using (var key = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(@"Software\Microsoft\Windows\CurrentVersion\Uninstall\Fengchao"))
+            using (var key = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(Product.UninstallKey))
             {
-                key.SetValue("DisplayName", "闪信 · 蜂巢");
+                key.SetValue("DisplayName", Product.Name);
                 key.SetValue("DisplayVersion", version);
-                key.SetValue("Publisher", "闪信 · 蜂巢");
-                key.SetValue("DisplayIcon", Path.Combine(dir, "闪信 · 蜂巢.exe") + ",0");
+                key.SetValue("Publisher", Product.Name);
+                key.SetValue("DisplayIcon", Path.Combine(dir, Product.ExeName) + ",0");
                 key.SetValue("InstallLocation", dir);
-                key.SetValue("UninstallString", "\"" + Path.Combine(dir, "uninstall.exe") + "\" /uninstall");
+                key.SetValue("UninstallString", "\"" + Path.Combine(dir, Product.UninstallExe) + "\" /uninstall");
                 key.SetValue("NoModify", 1, Microsoft.Win32.RegistryValueKind.DWord);
                 key.SetValue("NoRepair", 1, Microsoft.Win32.RegistryValueKind.DWord);
                 key.SetValue("EstimatedSize", (int)Math.Min(int.MaxValue, bytes * 3 / 1024), Microsoft.Win32.RegistryValueKind.DWord);
