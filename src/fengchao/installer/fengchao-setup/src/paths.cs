@@ -86,7 +86,7 @@ namespace FengchaoSetup
             }
             catch
             {
-                return "该目录没有写入权限，请换一个目录（无需管理员权限的目录，如 D:\\\u95ea\u4fe1 · \u8702\u5de2）";
+                return "该目录没有写入权限，请换一个目录（无需管理员权限的目录，如 D:\\闪信 · 蜂巢）";
             }
 
             return "";
@@ -100,9 +100,9 @@ namespace FengchaoSetup
             {
                 if (key != null)
                 {
-                    object location = key.GetValue("InstallLocation");
-                    if (location is string && !string.IsNullOrEmpty((string)location) && IsOurInstall((string)location))
-                        return (string)location;
+                    string location = key.GetValue("InstallLocation") as string;
+                    if (!string.IsNullOrEmpty(location) && IsOurInstall(location))
+                        return location;
                 }
             }
             return Product.DefaultDir();
