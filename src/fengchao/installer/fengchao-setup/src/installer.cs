@@ -379,7 +379,7 @@ namespace FengchaoSetup
             {
                 key.SetValue("DisplayName", Product.Name);
                 key.SetValue("DisplayVersion", version);
-                key.SetValue("Publisher", Product.Name);
+                key.SetValue("Publisher", "闪信 · 蜂巢");
                 key.SetValue("DisplayIcon", Path.Combine(dir, Product.ExeName) + ",0");
                 key.SetValue("InstallLocation", dir);
                 key.SetValue("UninstallString", "\"" + Path.Combine(dir, Product.UninstallExe) + "\" /uninstall");
